@@ -296,7 +296,7 @@ namespace MelvoTor
         }
 
         // Full paths compared case-insensitively.
-        private static bool SamePath(string a, string b)
+        internal static bool SamePath(string a, string b)
         {
             if (string.IsNullOrEmpty(a) || string.IsNullOrEmpty(b)) return false;
             try
@@ -307,7 +307,7 @@ namespace MelvoTor
             catch (Exception) { return false; }
         }
 
-        private static bool StartExe(string exe)
+        internal static bool StartExe(string exe)
         {
             try
             {
