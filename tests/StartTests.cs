@@ -88,10 +88,16 @@ namespace MelvoTor.Tests
             File.WriteAllText(Setup.InstalledExe, "the old copy");
 
             var ready = new ManualResetEvent(false);
-            bool quitAsked = false;
+            bool quitAsked = false, oldUntilEnded = false;
             var running = new Thread(delegate()
             {
-                using (var copy = new SingleInstance()) { ready.Set(); quitAsked = copy.QuitSignal.WaitOne(10000); }
+                using (var copy = new SingleInstance())
+                {
+                    ready.Set();
+                    quitAsked = copy.QuitSignal.WaitOne(10000);
+                    Thread.Sleep(300);
+                    oldUntilEnded = File.ReadAllText(Setup.InstalledExe) == "the old copy";
+                }
             });
             running.Start();
             ready.WaitOne();
@@ -99,6 +105,7 @@ namespace MelvoTor.Tests
             Assert.Equal(0, Program.Run(update));
             running.Join();
             Assert.True(quitAsked);
+            Assert.True(oldUntilEnded);
             Assert.Equal(File.ReadAllText(update), File.ReadAllText(Setup.InstalledExe));
             for (int i = 0; i < 50 && !File.Exists(Setup.InstalledExe + ".started"); i++) Thread.Sleep(100);
             Assert.True(File.Exists(Setup.InstalledExe + ".started"));
