@@ -72,7 +72,7 @@ namespace Provider
             string path = c.Request.Url.AbsolutePath;
             if (path == "/player_api.php")
             {
-                Send(c, Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(Api(q, c.Request.Url))), "application/json");
+                Send(c, Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(Api(q, c.Request.Url))), "application/json", false);
                 return;
             }
             Match m = MediaPath.Match(path);
@@ -80,7 +80,7 @@ namespace Provider
             bool known = path == "/get.php" ? Known(q["username"], q["password"])
                 : Known(Uri.UnescapeDataString(m.Groups[2].Value), Uri.UnescapeDataString(m.Groups[3].Value));
             if (!known) { c.Response.StatusCode = 401; return; }
-            if (path == "/get.php") { Send(c, Encoding.UTF8.GetBytes(Playlist(c.Request.Url, q)), "audio/x-mpegurl"); return; }
+            if (path == "/get.php") { Send(c, Encoding.UTF8.GetBytes(Playlist(c.Request.Url, q)), "audio/x-mpegurl", false); return; }
 
             string kind = m.Groups[1].Value, id = m.Groups[4].Value, ext = m.Groups[6].Value;
             string home = "/live/" + m.Groups[2].Value + "/" + m.Groups[3].Value + "/";
@@ -90,14 +90,14 @@ namespace Provider
                 // relative to where the playlist is.
                 if (m.Groups[5].Length == 0) { c.Response.Redirect(home + id + "/index.m3u8"); return; }
                 string hls = "#EXTM3U\n#EXT-X-VERSION:3\n#EXT-X-TARGETDURATION:1\n#EXT-X-MEDIA-SEQUENCE:0\n#EXTINF:1.0,\n../" + id + ".ts\n#EXT-X-ENDLIST\n";
-                Send(c, Encoding.UTF8.GetBytes(hls), "application/vnd.apple.mpegurl");
+                Send(c, Encoding.UTF8.GetBytes(hls), "application/vnd.apple.mpegurl", false);
                 return;
             }
             bool found = m.Groups[5].Length == 0 && (kind == "live" ? Has("live", id, null) && ext == "ts"
                 : kind == "movie" ? Has("vod", id, ext) : Episodes().Any(e => Same(e["id"], id) && Same(e["container_extension"], ext)));
             string file = Path.Combine(folder, "clip." + ext);
             if (!found || !File.Exists(file)) { c.Response.StatusCode = 404; return; }
-            Send(c, File.ReadAllBytes(file), ext == "ts" ? "video/mp2t" : "video/" + ext);
+            Send(c, File.ReadAllBytes(file), ext == "ts" ? "video/mp2t" : "video/" + ext, true);
         }
 
         private object Api(NameValueCollection q, Uri url)
@@ -155,14 +155,15 @@ namespace Provider
 
         private static bool Same(object value, string text) { return Convert.ToString(value) == text; }
 
-        // The body, or the part of it that a Range asks for.
-        private static void Send(HttpListenerContext c, byte[] body, string type)
+        // The body, or for a file the part of it that a Range asks for; made-up answers, the
+        // playlists among them, come whole, as a provider's do.
+        private static void Send(HttpListenerContext c, byte[] body, string type, bool file)
         {
             HttpListenerResponse r = c.Response;
             r.ContentType = type;
-            r.Headers["Accept-Ranges"] = "bytes";
+            if (file) r.Headers["Accept-Ranges"] = "bytes";
             long from = 0, to = body.Length - 1;
-            Match range = RangeHeader.Match(c.Request.Headers["Range"] ?? "");
+            Match range = RangeHeader.Match(file ? c.Request.Headers["Range"] ?? "" : "");
             if (range.Success && (range.Groups[1].Length > 0 || range.Groups[2].Length > 0))
             {
                 if (range.Groups[1].Length == 0) from = Math.Max(0, body.Length - long.Parse(range.Groups[2].Value));
