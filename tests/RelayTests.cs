@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -163,17 +164,17 @@ namespace MelvoTor.Tests
             finally { Environment.SetEnvironmentVariable("PATH", path); }
         }
 
-        private object Item(string id)
+        private Dictionary<string, object> Item(string id)
         {
-            var list = (System.Collections.Generic.Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(rig.Api("POST", "/api/downloads", "{\"do\":\"list\"}").Text);
-            return ((object[])list["items"]).Cast<System.Collections.Generic.Dictionary<string, object>>().FirstOrDefault(d => (string)d["id"] == id);
+            var list = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(rig.Api("POST", "/api/downloads", "{\"do\":\"list\"}").Text);
+            return ((object[])list["items"]).Cast<Dictionary<string, object>>().FirstOrDefault(d => (string)d["id"] == id);
         }
 
         private string StateOf(string id, string until)
         {
             string state = null;
             for (int i = 0; i < 100 && state != until; i++, Thread.Sleep(100))
-                state = (string)((System.Collections.Generic.Dictionary<string, object>)Item(id))["state"];
+                state = (string)Item(id)["state"];
             return state;
         }
 
@@ -187,7 +188,7 @@ namespace MelvoTor.Tests
 
             Assert.Equal("{\"ok\":true}", ask("start", movieId, movie, "vod").Text);
             Assert.Equal("done", StateOf(movieId, "done"));
-            string served = (string)((System.Collections.Generic.Dictionary<string, object>)Item(movieId))["url"];
+            string served = (string)Item(movieId)["url"];
             Assert.Equal(Clip("mp4"), rig.Get(served).Body);
             Answer part = rig.Get(served, r => r.AddRange(1000, 1099));
             Assert.Equal(206, part.Status);
