@@ -1,7 +1,9 @@
 // A plain stand-in for Microsoft.Web.WebView2 (Core and WinForms) where no WebView2 runtime can
-// be had: it holds only the members that src/ uses. It reports a runtime version, completes its
-// tasks at once, and its Navigate raises NavigationStarting and keeps the address unless that was
-// cancelled. It draws and fetches nothing; its view is a plain Control.
+// be had: it holds only the members that src/ uses. It reports a runtime version, or none where
+// the runtime folder named by its argument or by WEBVIEW2_BROWSER_EXECUTABLE_FOLDER holds no
+// msedgewebview2.exe. It completes its tasks at once, and its Navigate raises NavigationStarting
+// and keeps the address unless that was cancelled. It draws and fetches nothing; its view is a
+// plain Control.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -37,6 +39,9 @@ namespace Microsoft.Web.WebView2.Core
 
         public static string GetAvailableBrowserVersionString(string browserExecutableFolder, CoreWebView2EnvironmentOptions options)
         {
+            string folder = browserExecutableFolder ?? System.Environment.GetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER");
+            if (!string.IsNullOrEmpty(folder) && !System.IO.File.Exists(System.IO.Path.Combine(folder, "msedgewebview2.exe")))
+                throw new WebView2RuntimeNotFoundException();
             return "0.0.0.0 stand-in";
         }
 
