@@ -12,15 +12,36 @@ namespace MelvoTor.Tests
     {
         public StartTests() { Assert.NotNull(Sandbox.Root); }
 
-        [Fact]
-        public void TheStartAnswersPingAndHasUnpackedThePage()
+        // MELVOTOR started as a child process in a sandbox of its own.
+        private static Process Start(string root, string runtimeFolder = null)
         {
-            string root = Sandbox.NewRoot();
             string exe = typeof(Paths).Assembly.Location;
             bool mono = Type.GetType("Mono.Runtime") != null;
             var info = new ProcessStartInfo(mono ? "mono" : exe, mono ? "\"" + exe + "\"" : "") { UseShellExecute = false };
             info.EnvironmentVariables["MELVOTOR_TEST_ROOT"] = root;
-            using (Process child = Process.Start(info))
+            if (runtimeFolder != null) info.EnvironmentVariables["WEBVIEW2_BROWSER_EXECUTABLE_FOLDER"] = runtimeFolder;
+            return Process.Start(info);
+        }
+
+        // The first relay port's answer to a ping, or null where none answers.
+        private static string Ping()
+        {
+            foreach (int port in Paths.RelayPorts)
+                try
+                {
+                    var client = new WebClient();
+                    client.Headers["X-KTV"] = "1";
+                    return client.DownloadString("http://127.0.0.1:" + port + "/api/ping");
+                }
+                catch (WebException) { }
+            return null;
+        }
+
+        [Fact]
+        public void TheStartAnswersPingAndHasUnpackedThePage()
+        {
+            string root = Sandbox.NewRoot();
+            using (Process child = Start(root))
             {
                 try
                 {
@@ -28,20 +49,34 @@ namespace MelvoTor.Tests
                     for (int i = 0; i < 60 && ping == null; i++)
                     {
                         Thread.Sleep(500);
-                        foreach (int port in Paths.RelayPorts)
-                            try
-                            {
-                                var client = new WebClient();
-                                client.Headers["X-KTV"] = "1";
-                                ping = client.DownloadString("http://127.0.0.1:" + port + "/api/ping");
-                                break;
-                            }
-                            catch (WebException) { }
+                        ping = Ping();
                     }
                     Assert.Equal("{\"ok\":true,\"version\":\"1.10.0\",\"streams\":0}", ping);
                     Assert.True(File.Exists(Path.Combine(root, "MELVOTOR", "runtime", BuildInfo.Version + "-" + BuildInfo.Hash, "web", "index.html")));
                 }
                 finally { child.Kill(); }
+            }
+        }
+
+        [Fact]
+        public void WithoutARuntimeTheStartAsksForItAndEndsWithTwo()
+        {
+            // The runtime folder is named but empty. Each box is answered as a user would.
+            using (Process child = Start(Sandbox.NewRoot(), Sandbox.NewRoot()))
+            {
+                try
+                {
+                    for (int i = 0; i < 120 && !child.HasExited; i++)
+                    {
+                        Thread.Sleep(500);
+                        foreach (string box in WindowTests.Xdotool("search --name ^MELVOTOR$").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                            WindowTests.Xdotool("key --window " + box + " Return");
+                    }
+                    Assert.True(child.HasExited);
+                    Assert.Equal(2, child.ExitCode);
+                    Assert.Null(Ping());
+                }
+                finally { if (!child.HasExited) child.Kill(); }
             }
         }
 
@@ -65,16 +100,14 @@ namespace MelvoTor.Tests
         }
 
         [Fact]
-        public void ASecondCopyFindsTheFirstAndItsShowSignalReachesIt()
+        public void ASecondStartBringsTheRunningWindowForward()
         {
-            using (var first = new SingleInstance())
-            using (var second = new SingleInstance())
+            WindowTests.InShownWindow((window, view) =>
             {
-                Assert.True(first.First);
-                Assert.False(second.First);
-                second.ShowSignal.Set();
-                Assert.True(first.ShowSignal.WaitOne(5000));
-            }
+                window.Hide();
+                Assert.Equal(0, Program.Run(typeof(Paths).Assembly.Location));
+                Assert.True(WindowTests.Until(() => window.Visible));
+            });
         }
 
         [Fact]
@@ -87,25 +120,25 @@ namespace MelvoTor.Tests
             Process.Start("chmod", "+x \"" + update + "\"").WaitForExit();
             File.WriteAllText(Setup.InstalledExe, "the old copy");
 
-            var ready = new ManualResetEvent(false);
-            bool quitAsked = false, oldUntilEnded = false;
-            var running = new Thread(delegate()
-            {
-                using (var copy = new SingleInstance())
-                {
-                    ready.Set();
-                    quitAsked = copy.QuitSignal.WaitOne(10000);
-                    Thread.Sleep(300);
-                    oldUntilEnded = File.ReadAllText(Setup.InstalledExe) == "the old copy";
-                }
-            });
-            running.Start();
-            ready.WaitOne();
+            File.Delete(Paths.WindowFile);
 
-            Assert.Equal(0, Program.Run(update));
-            running.Join();
-            Assert.True(quitAsked);
-            Assert.True(oldUntilEnded);
+            // The running copy: its window closes on the quit signal, then its lock is let go.
+            int result = -1;
+            var copy = new SingleInstance();
+            var taking = new Thread(delegate() { result = Program.Run(update); }) { IsBackground = true };
+            using (var window = new MainForm(Paths.RelayPorts[0], Paths.DataDir, copy))
+            {
+                WindowTests.Shown(window);
+                taking.Start();
+                Assert.True(WindowTests.Until(() => window.IsDisposed));
+            }
+            Thread.Sleep(300);
+            Assert.Equal("the old copy", File.ReadAllText(Setup.InstalledExe));
+            copy.Dispose();
+
+            taking.Join();
+            Assert.Equal(0, result);
+            Assert.True(File.Exists(Paths.WindowFile));
             Assert.Equal(File.ReadAllText(update), File.ReadAllText(Setup.InstalledExe));
             for (int i = 0; i < 50 && !File.Exists(Setup.InstalledExe + ".started"); i++) Thread.Sleep(100);
             Assert.True(File.Exists(Setup.InstalledExe + ".started"));
