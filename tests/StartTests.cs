@@ -23,7 +23,7 @@ namespace MelvoTor.Tests
             return Process.Start(info);
         }
 
-        // The first relay port's answer to a ping, or null where none answers.
+        // The answer to a ping from the first relay port that answers, or null where none does.
         private static string Ping()
         {
             foreach (int port in Paths.RelayPorts)
