@@ -213,9 +213,9 @@ namespace MelvoTor
                     catch { dlMaster = null; }
                     if (dlMaster != null && dlMaster.Length != 32) dlMaster = null;
                 }
-                // A new master key is made only when there was no key file, or when no .data file
-                // exists that the old key would be needed to read. Otherwise dlMaster stays null.
-                if (dlMaster == null && (!hadKey || Directory.GetFiles(DlFolder, "*.data").Length == 0))
+                // A new master key is made only when no .data file exists that the old key would be
+                // needed to read. Otherwise dlMaster stays null.
+                if (dlMaster == null && Directory.GetFiles(DlFolder, "*.data").Length == 0)
                 {
                     // Good for a new system, and for existing systems with
                     // nothing downloaded to protect yet
