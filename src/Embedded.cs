@@ -156,7 +156,7 @@ namespace MelvoTor
                 return 2;
             }
 
-            Relay relay;
+            Relay relay = null;
             try
             {
                 relay = Relay.Start(Path.Combine(loaderFolder, "web"), Paths.RelayPorts, Paths.RelayLog);
@@ -166,6 +166,7 @@ namespace MelvoTor
             }
             catch (Exception ex)
             {
+                if (relay != null) relay.Dispose();
                 Ui.Error("MELVOTOR could not start its player service.\n\n" + ex.Message);
                 return 1;
             }
