@@ -138,11 +138,11 @@ namespace MelvoTor
         /// Defaults in milliseconds: 1.5 s rest between jobs, 10 s quiet after the last stream, 15
         /// s retry, 60 s when the server is busy, 30 s read idle and 5 s between saved records.
         /// </summary>
-        private int dlYield = (int)1.5e3, dlQuiet = (int)1e4, dlRetry = (int)1.5e4, dlBusy = (int)6e4, dlIdle = (int)3e4, dlKeepMs = (int)5e3;
+        private int dlYield = 1500, dlQuiet = 10000, dlRetry = 15000, dlBusy = 60000, dlIdle = 30000, dlKeepMs = 5000;
         /// <summary>
         /// 500,000,000 bytes of disk are always left free beyond what an item still needs.
         /// </summary>
-        private long dlMargin = (long)5e8;
+        private long dlMargin = 500000000;
         private static long DlNow() { return DateTime.UtcNow.Ticks / 10000; }
         private static string DlFolder { get { return Paths.Downloads; } }
         private static bool DlWaiting(string s) { return s == "queued" || s == "yield" || s == "busy" || s == "retry"; }
@@ -337,7 +337,7 @@ namespace MelvoTor
             {
                 try { DlPump(); }
                 catch { }
-            }, null, Math.Max(1, ms), -1);
+            }, null, Math.Max(1, ms), Timeout.Infinite);
         }
         private void DlLater(DlItem it, string state, long ms)
         {
