@@ -161,7 +161,7 @@ namespace MelvoTor
             {
                 relay = Relay.Start(Path.Combine(loaderFolder, "web"), Paths.RelayPorts, Paths.RelayLog);
                 foreach (var c in Paths.AddressClasses) relay.ClassAs(c.Key, c.Value);
-                relay.Updates = Updater.ForThisApp("1.10.0", Paths.Home, Setup.RunningInstalled);
+                relay.Updates = Updater.ForThisApp(BuildInfo.Version, Paths.Home, Setup.RunningInstalled);
                 relay.Updates.CleanLater(Paths.SelfExe);
             }
             catch (Exception ex)

@@ -1729,7 +1729,7 @@ namespace MelvoTor
             {
                 Dictionary<string, object> o = new Dictionary<string, object>();
                 o["ok"] = true;
-                o["version"] = "1.10.0";
+                o["version"] = BuildInfo.Version;
                 o["streams"] = Thread.VolatileRead(ref streams);
                 SendJson(c, 200, o);
                 return;
