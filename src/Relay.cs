@@ -1886,7 +1886,7 @@ namespace MelvoTor
                 }
 
                 Stream body;
-                byte[] head0 = new byte[SniffMax];
+                byte[] peeked = new byte[SniffMax];
                 int have = 0;
                 bool ended = false;
                 try
@@ -1896,13 +1896,13 @@ namespace MelvoTor
                     {
                         // Reads until the first non-whitespace byte or until 64 KiB, so an empty
                         // or non-JSON answer gets a clear error.
-                        while (have < head0.Length && FirstSignificantByte(head0, have) == -1)
+                        while (have < peeked.Length && FirstSignificantByte(peeked, have) == -1)
                         {
-                            int n = body.Read(head0, have, head0.Length - have);
+                            int n = body.Read(peeked, have, peeked.Length - have);
                             if (n <= 0) { ended = true; break; }
                             have += n;
                         }
-                        int first = FirstSignificantByte(head0, have);
+                        int first = FirstSignificantByte(peeked, have);
                         if (!JsonStart.Contains(first))
                         {
                             link.Abort("EDONE");
@@ -1919,7 +1919,7 @@ namespace MelvoTor
                 // Tells the page which address class the text came from, so entries from it can
                 // keep that floor.
                 if (!expectJson) c.Response.Headers["X-KTV-Class"] = got.Class.ToString(CultureInfo.InvariantCulture);
-                Write(c, head0, have);
+                Write(c, peeked, have);
                 if (!ended) Pump(c, body, link);
                 c.HeadersSent = true;
                 link.Finish();

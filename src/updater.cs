@@ -124,7 +124,7 @@ namespace MelvoTor
 
             // A second click asking the same thing waits for the first and hears its answer.
             Job job;
-            bool i_asked;
+            bool iAsked;
             // After the differing job finishes, the loop looks again, since another caller may
             // have taken the slot in the meantime.
             while (true)
@@ -137,13 +137,13 @@ namespace MelvoTor
                         running = new Job();
                         running.Action = action;
                         job = running;
-                        i_asked = true;
+                        iAsked = true;
                         break;
                     }
                     if (running.Action == action)
                     {
                         job = running;
-                        i_asked = false;
+                        iAsked = false;
                         break;
                     }
                     // A different ask waits its turn instead of borrowing another answer.
@@ -152,7 +152,7 @@ namespace MelvoTor
                 theirs.Done.WaitOne();
             }
 
-            if (!i_asked)
+            if (!iAsked)
             {
                 // A ManualResetEvent stays set, so every caller that joined this job wakes and
                 // reads the same answer.
@@ -406,9 +406,9 @@ namespace MelvoTor
                 h[name] = line.Substring(at + 1);
             }
 
-            string getApp;
+            string statedApp;
             // The app name must match exactly.
-            if (!h.TryGetValue("app", out getApp) || getApp != app) throw new UpdateRefused("another app");
+            if (!h.TryGetValue("app", out statedApp) || statedApp != app) throw new UpdateRefused("another app");
 
             UpdateManifest m = new UpdateManifest();
             m.App = app;
@@ -418,9 +418,9 @@ namespace MelvoTor
             // The note is limited to 300 characters.
             if (m.Note.Length > 300) throw new UpdateRefused("note too long");
 
-            string line2;
-            m.Windows = h.TryGetValue("windows", out line2) ? FileLine(line2, ".exe", false) : null;
-            m.Android = h.TryGetValue("android", out line2) ? FileLine(line2, ".apk", true) : null;
+            string fileValue;
+            m.Windows = h.TryGetValue("windows", out fileValue) ? FileLine(fileValue, ".exe", false) : null;
+            m.Android = h.TryGetValue("android", out fileValue) ? FileLine(fileValue, ".apk", true) : null;
             return m;
         }
 
@@ -815,13 +815,13 @@ namespace MelvoTor
             // The address is wrapped in quotes below, so a quote inside it is refused.
             if (address.IndexOf('"') >= 0 || !address.StartsWith("http", StringComparison.OrdinalIgnoreCase)) return false;
 
-            string cfg = "\"" + address + "\"";
-            if (Safe(userAgent)) cfg += " \":http-user-agent=" + userAgent + "\"";
-            if (Safe(referer)) cfg += " \":http-referrer=" + referer + "\"";
+            string arguments = "\"" + address + "\"";
+            if (Safe(userAgent)) arguments += " \":http-user-agent=" + userAgent + "\"";
+            if (Safe(referer)) arguments += " \":http-referrer=" + referer + "\"";
 
             try
             {
-                ProcessStartInfo info = new ProcessStartInfo(vlc, cfg);
+                ProcessStartInfo info = new ProcessStartInfo(vlc, arguments);
                 info.UseShellExecute = false;
                 info.WorkingDirectory = Path.GetDirectoryName(vlc);
                 using (Process.Start(info)) { }
