@@ -715,8 +715,7 @@ namespace MelvoTor
                 this.tooSlow = tooSlow;
                 // A deadline already in the past gives a delay of 0, so the timer rings at once.
                 long delay = Math.Max(0L, (long)(until - DateTime.UtcNow).TotalMilliseconds);
-                TimerCallback ring = unused => Ring();
-                this.alarm = new Timer(ring, null, delay, Timeout.Infinite);
+                this.alarm = new Timer(unused => Ring(), null, delay, Timeout.Infinite);
             }
 
             public UpdateRefused TooSlow() { return new UpdateRefused(tooSlow); }
