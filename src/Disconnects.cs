@@ -127,13 +127,13 @@ namespace MelvoTor
                     // With skip-on-success set, a synchronous success posts no completion to the
                     // port, so the callback never runs; the packed overlapped would leak unless
                     // freed here.
-                    Overlapped.Free(nat);  // nothing will queue it
+                    Overlapped.Free(nat);
                     report(id);
                 }
                 // Without skip-on-success, the completion is still queued after a synchronous
                 // success, so the callback frees the overlapped and calls gone(); reporting here
                 // too would call it twice.
-                return true;               // otherwise the queued completion reports it
+                return true;
             }
             // Every path below has a failure code, so no completion will arrive and the overlapped
             // must be freed now.

@@ -1338,7 +1338,7 @@ namespace MelvoTor
                     // may give a different one than was vetted.
                     IPAddress actual = tls ? ConnectedTo(res) : addr.List[i];
                     if (actual == null)
-                    { // address not known; the highest class resolved counts
+                    {
                         cls = 0;
                         // Without the real address, the highest class among the resolved ones is
                         // recorded.
@@ -1525,7 +1525,7 @@ namespace MelvoTor
                 if (ip.Equals(IPAddress.IPv6Loopback)) return 1;
                 if (ip.IsIPv6LinkLocal || ip.IsIPv6Multicast) return 0;
                 // fc00::/7 covers fc00 to fdff, the unique local range.
-                if ((b[0] & 0xfe) == 0xfc) return 2; // fc00::/7
+                if ((b[0] & 0xfe) == 0xfc) return 2;
                 return 3;
             }
             if (ip.AddressFamily != AddressFamily.InterNetwork) return 0;
@@ -1638,7 +1638,7 @@ namespace MelvoTor
             WebException we = e as WebException ?? e.InnerException as WebException;
             if (we != null) return CodeOf(we);
             // A read timeout surfaces as a bare IOException.
-            if (e is IOException) return "ETIMEDOUT"; // a read timeout surfaces as a bare IOException
+            if (e is IOException) return "ETIMEDOUT";
             return "ECONNRESET";
         }
 
@@ -1995,7 +1995,6 @@ namespace MelvoTor
             if (url == null) { SendText(c, 400, "Bad link"); return; }
             if (!IsHttp(url)) { SendText(c, 400, "Only http and https links can be played"); return; }
 
-            // A query on the request belongs on the upstream URL too.
             string raw = c.Request.RawUrl;
             // Any query on the /px request is appended to the stored target's own query.
             string extra = raw.Substring(rawPath.Length);
@@ -2088,7 +2087,6 @@ namespace MelvoTor
             bool encoded = enc.Length > 0 && enc != "identity";
             // Treated as a playlist by declared type or by a .m3u8 path.
             bool playlist = type.Contains("mpegurl") || got.FinalUrl.AbsolutePath.EndsWith(".m3u8", StringComparison.OrdinalIgnoreCase);
-            // Entries of a playlist keep the class its own address was reached at
             Token keep = new Token();
             // Entries keep the floor of the server the playlist came from, so it cannot point the
             // player lower.

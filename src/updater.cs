@@ -543,7 +543,7 @@ namespace MelvoTor
                             ms.Write(chunk, 0, n);
                             // Reading stops once past the limit. Read then sees more than
                             // MaxManifest bytes and refuses with "too big".
-                            if (ms.Length > MaxManifest) break; // the parser says too big properly
+                            if (ms.Length > MaxManifest) break;
                             // The deadline is also checked between reads, since a steady trickle
                             // can avoid every per-read timeout.
                             if (DateTime.UtcNow > until) throw deadline.TooSlow();
